@@ -249,7 +249,7 @@ public static class MonitoringService
         var sessions = new List<UserSession>();
         try
         {
-            var (output, _) = await FenleLio.RDSM.Shared.Services.PowerShellService.RunCommandAsync(
+            var (output, _, _) = await FenleLio.RDSM.Shared.Services.PowerShellService.RunCommandAsync(
                 "quser", $"/server:{computerName}", 10000);
             if (string.IsNullOrWhiteSpace(output)) return sessions;
             foreach (var line in output.Split('\n').Skip(1))

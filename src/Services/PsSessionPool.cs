@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 using FenleLio.RDSM.Shared.Models;
+using SessionState = FenleLio.RDSM.Shared.Models.SessionState;
 
 namespace FenleLio.RDSM.DataCollector.Services;
 
