@@ -1,12 +1,11 @@
 # Sourced by the README's commands: gets the stand-ins ready and points the collector at them.
 #   STUB_LDAP_SERVER  the directory stand-in (stubs/ldap), started here if it isn't running
-#   STUB_FARM         the RDS servers' folders (stubs/farm, or the copy that stubs/start makes)
+#   STUB_FARM         the RDS servers' folders, set by the caller (stubs/start: a copy of stubs/farm)
 #   PATH              stubs/bin first: quser, msg.exe, tsdiscon.exe, rwinsta.exe, powershell.exe
 #   LD_LIBRARY_PATH   the wtsapi32 stand-in, built here with gcc
 #   NTLM_USER_FILE    the users that the sign-in stand-in (gss-ntlmssp) knows
 stubs=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
 export STUB_LDAP_SERVER=${STUB_LDAP_SERVER:-127.0.0.1:3890}
-export STUB_FARM=${STUB_FARM:-$stubs/farm}
 export PATH=$stubs/bin:$PATH
 export LD_LIBRARY_PATH=$stubs/wtsapi32/out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}
 export NTLM_USER_FILE=${NTLM_USER_FILE:-$stubs/ntlm-users}

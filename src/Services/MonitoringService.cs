@@ -20,7 +20,8 @@ public static class MonitoringService
         catch { return false; }
     }
 
-    private static int _refreshCycle = 0;
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, int> _refreshCycles =
+        new(StringComparer.OrdinalIgnoreCase);
 
     public static async Task<List<UserSession>> RefreshComputerAsync(ComputerInfo computer)
     {
@@ -57,10 +58,8 @@ public static class MonitoringService
             var sessions = await sessionsTask;
 
             // Heavy CPU/mem + client info — every other cycle to keep refresh fast
-            int cycle = Interlocked.Increment(ref _refreshCycle);
-            // Session resources and client info are fetched only on odd cycles. The counter is
-            // shared by every computer, so with an even number of servers per pass a given server
-            // may always land on the same parity.
+            int cycle = _refreshCycles.AddOrUpdate(computer.Name, 1, (_, c) => c + 1);
+            // Session resources and client info are fetched only on each computer's odd cycles.
             if (sessions.Count > 0 && cycle % 2 == 1)
             {
                 // Heavy CPU/mem — every other cycle
