@@ -86,6 +86,28 @@ public class ServiceTests
     }
 
     [Fact]
+    public void SettingsAreReadFromTheDataFolderWithDefaultsForWhatTheFileLacks()
+    {
+        var saved = File.Exists(DatabaseService.SettingsPath) ? File.ReadAllText(DatabaseService.SettingsPath) : null;
+        Directory.CreateDirectory(DatabaseService.DataFolder);
+        try
+        {
+            File.Delete(DatabaseService.SettingsPath);
+            var defaults = DatabaseService.LoadSettingsFromDefaultCfg();
+            Assert.Equal((8080, false, true), (defaults.HttpPort, defaults.UseHttps, defaults.AutoStart));
+
+            File.WriteAllText(DatabaseService.SettingsPath, """{ "useHttps": true, "RefreshIntervalSeconds": 60 }""");
+            var settings = TestDb.Create().LoadSettings();
+            Assert.Equal((true, 60, 8443), (settings.UseHttps, settings.RefreshIntervalSeconds, settings.HttpsPort));
+        }
+        finally
+        {
+            if (saved is null) File.Delete(DatabaseService.SettingsPath);
+            else File.WriteAllText(DatabaseService.SettingsPath, saved);
+        }
+    }
+
+    [Fact]
     public void TheCertificateIsCreatedOnceWithItsKeyAndThenReused()
     {
         using var created = CertificateService.GetOrCreate();
