@@ -23,10 +23,10 @@ public static class AdService
         => Search($"(&(objectClass=computer)(memberOf={Escape(groupDn)}))", ["dNSHostName"],
             r => Value(r, "dNSHostName")).Where(n => n != "").ToList();
 
-    /// <summary>sAMAccountName of each user that is a member of the group.</summary>
+    /// <summary>msDS-PrincipalName (DOMAIN\account) of each user that is a member of the group.</summary>
     public static List<string> GetUsersInGroup(string groupDn)
-        => Search($"(&(objectClass=user)(memberOf={Escape(groupDn)}))", ["sAMAccountName"],
-            r => Value(r, "sAMAccountName")).Where(n => n != "").ToList();
+        => Search($"(&(objectClass=user)(memberOf={Escape(groupDn)}))", ["msDS-PrincipalName"],
+            r => Value(r, "msDS-PrincipalName")).Where(n => n != "").ToList();
 
     private static List<T> Search<T>(string filter, string[] properties, Func<SearchResult, T> map)
     {

@@ -6,13 +6,14 @@ using FenleLio.RDSM.Shared.Models;
 namespace FenleLio.RDSM.DataCollector.Controllers;
 
 [ApiController]
-[AllowAnonymous]
+[Authorize]
 [Route("api/status")]
 public class StatusController : ControllerBase
 {
     private readonly CollectorState _state;
     public StatusController(CollectorState state) { _state = state; }
 
+    [AllowAnonymous]
     [HttpGet]
     public object Get() => new
     {

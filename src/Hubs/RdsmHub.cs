@@ -18,8 +18,8 @@ public class RdsmHub : Hub<IRdsmHubClient>
 
     public override async Task OnConnectedAsync()
     {
-        // This counter is not atomic, so concurrent connects can lose an increment.
-        _state.ConnectedClientCount++;
+        // Counted under a lock on the state, so concurrent connects and disconnects lose no update.
+        lock (_state) _state.ConnectedClientCount++;
         string user = Context.User?.Identity?.Name ?? "Unknown";
         _state.AddAdmin(user);
         // Every connection is audited, including reconnects from the same console.
@@ -56,7 +56,7 @@ public class RdsmHub : Hub<IRdsmHubClient>
     {
         // Clamped at zero so a disconnect without a matching counted connect cannot drive the
         // counter negative.
-        _state.ConnectedClientCount = Math.Max(0, _state.ConnectedClientCount - 1);
+        lock (_state) _state.ConnectedClientCount = Math.Max(0, _state.ConnectedClientCount - 1);
         string user = Context.User?.Identity?.Name ?? "Unknown";
         _state.RemoveAdmin(user);
         _db.WriteAudit(user, AuditAction.CollectorDisconnect, "", "");

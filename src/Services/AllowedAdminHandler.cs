@@ -89,20 +89,15 @@ namespace FenleLio.RDSM.DataCollector.Services
                 // else is a user name.
                 if (entry.StartsWith("CN=", StringComparison.OrdinalIgnoreCase))
                 {
-                    // AD group DN — expand members and do SAM match
+                    // AD group DN — expand members and match DOMAIN\user in full
                     var members = AdService.GetUsersInGroup(entry);
-                    // Group members are compared by account name only, so the domain of the
-                    // signed-in user is ignored.
-                    if (members.Any(m => string.Equals(m, samPart, StringComparison.OrdinalIgnoreCase)))
+                    if (members.Any(m => string.Equals(m, username, StringComparison.OrdinalIgnoreCase)))
                         return true;
                 }
                 else
                 {
-                    // Individual user — match on SAM part of DOMAIN\user or plain SAM
-                    var entrySam = entry.Contains('\\') ? entry.Split('\\', 2)[1] : entry;
-                    // "CORP\jdoe" in the list matches "OTHER\jdoe" as well, because the
-                    // account-name parts are compared first.
-                    if (string.Equals(entrySam, samPart, StringComparison.OrdinalIgnoreCase) ||
+                    // Individual user — DOMAIN\user matches in full, a plain SAM the SAM part
+                    if (!entry.Contains('\\') && string.Equals(entry, samPart, StringComparison.OrdinalIgnoreCase) ||
                         string.Equals(entry,    username, StringComparison.OrdinalIgnoreCase))
                         return true;
                 }

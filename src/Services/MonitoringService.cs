@@ -131,7 +131,9 @@ public static class MonitoringService
                 return;
             }
 
-            // CPU — Win32_PerfFormattedData_PerfOS_Processor _Total gives exact % utilisation
+            // CPU — Win32_PerfFormattedData_PerfOS_Processor _Total gives exact % utilisation.
+            // Cleared first, so the fallback below runs whenever this cycle's counter gives nothing.
+            computer.CpuPercent = 0;
             try
             {
                 var q = new ObjectQuery("SELECT PercentProcessorTime FROM Win32_PerfFormattedData_PerfOS_Processor WHERE Name='_Total'");
@@ -336,14 +338,18 @@ public static class MonitoringService
     private static TimeSpan ParseIdleTime(string s)
     {
         // "." and "none" mean no idle time. Other accepted forms are "h:mm" (e.g. "2:05" gives 2h
-        // 5m), "Nd" for whole days, or plain minutes; anything else counts as zero.
+        // 5m), "D+h:mm" past a day (e.g. "1+02:03" gives 1d 2h 3m), "Nd" for whole days, or plain
+        // minutes; anything else counts as zero.
         if (string.IsNullOrWhiteSpace(s) || s == "." || s.Equals("none", StringComparison.OrdinalIgnoreCase))
             return TimeSpan.Zero;
         if (s.Contains(':'))
         {
-            var p = s.Split(':');
+            var days = 0;
+            var plus = s.IndexOf('+');
+            if (plus > 0 && !int.TryParse(s[..plus], out days)) return TimeSpan.Zero;
+            var p = s[(plus + 1)..].Split(':');
             if (p.Length == 2 && int.TryParse(p[0], out var h) && int.TryParse(p[1], out var m))
-                return new TimeSpan(h, m, 0);
+                return new TimeSpan(days, h, m, 0);
         }
         if (s.EndsWith("d", StringComparison.OrdinalIgnoreCase) &&
             int.TryParse(s[..^1], out var d)) return TimeSpan.FromDays(d);

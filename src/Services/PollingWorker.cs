@@ -133,7 +133,10 @@ public class PollingWorker : BackgroundService
             };
             await _hub.Clients.All.ReceiveSnapshot(snapshot);
         }
-        catch { }
+        catch (Exception ex)
+        {
+            Console.Error.WriteLine($"[PollingWorker] Refresh cycle failed: {ex.Message}");
+        }
         finally { _lock.Release(); }
     }
 

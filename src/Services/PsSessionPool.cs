@@ -252,12 +252,15 @@ if ($global:SessionPool) {{
     {
         if (raw is "." or "" or "0" or "none") return 0;
         int colon = raw.IndexOf(':');
-        // "1:30" gives 90 minutes; bare numbers are taken as minutes; forms such as "1+02:03" fall
-        // through to 0.
+        int plus  = raw.IndexOf('+');
+        // "1:30" gives 90 minutes and "1+02:03" (a day and more) 1563; bare numbers are taken as
+        // minutes.
+        int days = 0;
         if (colon > 0
-            && int.TryParse(raw[..colon], out int h)
+            && (plus < 0 || plus < colon && int.TryParse(raw[..plus], out days))
+            && int.TryParse(raw[(plus + 1)..colon], out int h)
             && int.TryParse(raw[(colon + 1)..], out int m))
-            return h * 60.0 + m;
+            return days * 1440.0 + h * 60.0 + m;
         return double.TryParse(raw, out double d) ? d : 0;
     }
 }

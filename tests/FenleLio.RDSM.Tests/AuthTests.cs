@@ -24,14 +24,17 @@ public class AuthTests
     }
 
     [Fact]
-    public async Task UserEntriesMatchOnTheAccountNameAndDecisionsAreCachedUntilAFlush()
+    public async Task UserEntriesMatchOnTheDomainAndAccountNameAndDecisionsAreCachedUntilAFlush()
     {
         Assert.False(await Allowed(@"RDSM\alice"));
 
-        _db.AddAllowedUser(@"CORP\alice");
+        _db.AddAllowedUser(@"RDSM\alice");
+        _db.AddAllowedUser("carol");
         Assert.False(await Allowed(@"RDSM\alice"));
         AllowedAdminHandler.FlushCache();
         Assert.True(await Allowed(@"RDSM\alice"));
+        Assert.True(await Allowed(@"RDSM\carol"));
+        Assert.False(await Allowed(@"CORP\alice"));
         Assert.False(await Allowed(@"RDSM\bob"));
         Assert.False(await Allowed(""));
     }
@@ -41,6 +44,7 @@ public class AuthTests
     {
         _db.AddAllowedUser("CN=RDSM Admins,DC=rdsm,DC=test");
         Assert.True(await Allowed(@"RDSM\alice"));
+        Assert.False(await Allowed(@"CORP\alice"));
         Assert.False(await Allowed(@"RDSM\bob"));
     }
 

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.SignalR;
 using NSubstitute;
@@ -105,5 +106,12 @@ public class CommandTests
         Assert.True(probe.GetProperty("wmiConnected").GetBoolean());
         Assert.Equal("rdp-tcp 1", probe.GetProperty("expectedInstances")[0].GetString());
         Assert.Equal(2, probe.GetProperty("instanceCount").GetInt32());
+
+        // Only the plain status is open to anonymous callers; the diagnostic needs an allowed admin.
+        object[] Attributes(string action) => [.. typeof(StatusController).GetCustomAttributes(true),
+                                               .. typeof(StatusController).GetMethod(action)!.GetCustomAttributes(true)];
+        Assert.Contains(Attributes(nameof(StatusController.Get)), a => a is IAllowAnonymous);
+        Assert.DoesNotContain(Attributes(nameof(StatusController.BandwidthDiag)), a => a is IAllowAnonymous);
+        Assert.Contains(Attributes(nameof(StatusController.BandwidthDiag)), a => a is IAuthorizeData);
     }
 }

@@ -10,7 +10,7 @@ public class MonitoringTests
     public async Task ARefreshReadsTheMetricsAndDrainModeAndFallsBackWhereCountersAreMissing()
     {
         Farm.Make("127.0.0.61");
-        Farm.Make("127.0.0.62", from: "127.0.0.2");
+        var fallbackFolder = Farm.Make("127.0.0.62", from: "127.0.0.2");
         var perf     = new ComputerInfo { Name = "127.0.0.61" };
         var fallback = new ComputerInfo { Name = "127.0.0.62" };
         var offline  = new ComputerInfo { Name = "no-such-rds.invalid" };
@@ -22,6 +22,10 @@ public class MonitoringTests
         Assert.Equal((15.0, 75.0, 0.5, 8.0, false, true),
             (fallback.CpuPercent, fallback.MemoryPercent, fallback.DiskReadMBs, fallback.MemoryTotalGB, fallback.LogonEnabled, fallback.DrainMode));
         Assert.True(fallback.UptimeHours > 24);
+
+        File.WriteAllText(Path.Combine(fallbackFolder, "wmi", "Win32_Processor.json"), """[{ "LoadPercentage": 80 }]""");
+        await MonitoringService.RefreshComputerAsync(fallback);
+        Assert.Equal(80.0, fallback.CpuPercent);
         Assert.Equal((ComputerStatus.Offline, 0), (offline.Status, offline.SessionCount));
     }
 
@@ -33,13 +37,15 @@ public class MonitoringTests
             "2|alice|rdp-tcp#1|Active|.|12/14/2026 8:00 AM",
             "3|bob|rdp-tcp#2|Active|1:05|12/14/2026 8:30 AM",
             "4|carol||Disc|2d|12/13/2026 7:15 AM",
+            "5|dave|rdp-tcp#3|Active|1+02:03|12/13/2026 6:00 AM",
             "65536|listener|rdp-tcp|Listen|.|"]);
 
         var sessions = await MonitoringService.GetSessionsAsync("127.0.0.63");
         Assert.Equal([
             ("alice", "rdp-tcp#1", 2, SessionState.Active, ""),
             ("bob", "rdp-tcp#2", 3, SessionState.Idle, "1h 5m"),
-            ("carol", "", 4, SessionState.Disconnected, "2d")],
+            ("carol", "", 4, SessionState.Disconnected, "2d"),
+            ("dave", "rdp-tcp#3", 5, SessionState.Idle, "1d")],
             sessions.Select(s => (s.Username, s.SessionName, s.SessionId, s.State, s.IdleTime)));
         Assert.Equal(new DateTime(2026, 12, 14, 8, 0, 0).ToString("g"), sessions[0].LogonTime);
         Assert.Empty(await MonitoringService.GetSessionsAsync("no-such-rds"));
