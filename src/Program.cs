@@ -13,7 +13,7 @@ namespace FenleLio.RDSM.DataCollector
         public static void Main(string[] args)
         {
             // Strip --service so it is not passed to ASP.NET Core as an unknown config key
-            var wapArgs = args.Where(a => a != "--service").ToArray();
+            var hostArgs = args.Where(a => a != "--service").ToArray();
 
             // Any exception during startup or while the host runs is logged to a crash file and
             // then rethrown, so the service still stops with a failure.
@@ -31,7 +31,7 @@ namespace FenleLio.RDSM.DataCollector
                 // Polling starts only when AutoStart is set; otherwise the state begins idle.
                 collectorState.IsPolling = settings.AutoStart;
 
-                var builder = WebApplication.CreateBuilder(wapArgs);
+                var builder = WebApplication.CreateBuilder(hostArgs);
 
                 builder.Host.UseWindowsService(o => { o.ServiceName = "FenleLio-RDSM-DC"; });
 

@@ -83,10 +83,10 @@ public class StatusController : ControllerBase
                     scope.Options.Authentication = System.Management.AuthenticationLevel.PacketPrivacy;
                     scope.Connect();
                     var found = new List<object>();
-                    using var sqWidth = new System.Management.ManagementObjectSearcher(scope,
+                    using var searcher = new System.Management.ManagementObjectSearcher(scope,
                         new System.Management.ObjectQuery(
                             "SELECT Name, TotalSentBytes, TotalReceivedBytes FROM Win32_PerfRawData_Counters_RemoteFXNetwork"));
-                    foreach (System.Management.ManagementObject mo in sqWidth.Get())
+                    foreach (System.Management.ManagementObject mo in searcher.Get())
                         found.Add(new {
                             Name              = mo["Name"]?.ToString(),
                             TotalSentBytes    = mo["TotalSentBytes"]?.ToString(),
@@ -130,10 +130,10 @@ public class StatusController : ControllerBase
                     scope.Options.Authentication = System.Management.AuthenticationLevel.PacketPrivacy;
                     scope.Connect();
                     var found = new List<object>();
-                    using var sqWidth = new System.Management.ManagementObjectSearcher(scope,
+                    using var searcher = new System.Management.ManagementObjectSearcher(scope,
                         new System.Management.ObjectQuery(
                             "SELECT Name, TotalSentBytes, TotalReceivedBytes FROM Win32_PerfRawData_Counters_RemoteFXNetwork"));
-                    foreach (System.Management.ManagementObject mo in sqWidth.Get())
+                    foreach (System.Management.ManagementObject mo in searcher.Get())
                         found.Add(new {
                             Name              = mo["Name"]?.ToString(),
                             TotalSentBytes    = mo["TotalSentBytes"]?.ToString(),

@@ -151,10 +151,10 @@ public static class MonitoringService
             {
                 try
                 {
-                    var qF2 = new ObjectQuery("SELECT LoadPercentage FROM Win32_Processor");
-                    using var fs2 = new ManagementObjectSearcher(scope, qF2);
+                    var q = new ObjectQuery("SELECT LoadPercentage FROM Win32_Processor");
+                    using var cs = new ManagementObjectSearcher(scope, q);
                     double sum=0; int cnt=0;
-                    foreach (ManagementObject obj in fs2.Get())
+                    foreach (ManagementObject obj in cs.Get())
                     { if (obj["LoadPercentage"] != null) { sum += Convert.ToUInt16(obj["LoadPercentage"]); cnt++; } }
                     // The average is over processor sockets, not logical cores, e.g. two sockets
                     // at 30 and 50 give 40.
