@@ -206,7 +206,7 @@ public class CommandController : ControllerBase
 
             using var searcher = new System.Management.ManagementObjectSearcher(scope,
                 new System.Management.ObjectQuery(
-                    $"SELECT Name, ProcessId, WorkingSetSize, UserModeTime, KernelModeTime " +
+                    "SELECT Name, ProcessId, WorkingSetSize, UserModeTime, KernelModeTime " +
                     $"FROM Win32_Process WHERE SessionId = {sessionId}"));
 
             foreach (System.Management.ManagementObject o in searcher.Get())
@@ -217,7 +217,7 @@ public class CommandController : ControllerBase
                 var cpuPercent    = Math.Min(100.0, (cpuDeltaTicks / (double)elapsedTicks) / cpuCores * 100.0);
 
                 var memBytes = wsPrivateByPid.TryGetValue(pid, out var wpv)
-                    ? (double)wpv
+                    ? wpv
                     : Convert.ToDouble(o["WorkingSetSize"]);
 
                 results.Add(new ProcessInfo

@@ -36,8 +36,7 @@ public class StatusController : ControllerBase
     [HttpGet("bandwidth-diag")]
     public async Task<object> BandwidthDiag()
     {
-        var snapshot = _state.GetSnapshot();
-        var sessions = snapshot.Item2;
+        var sessions = _state.GetSnapshot().Sessions;
 
         // Step 1: dump all sessions and their state values as reported by PS
         var stateBreakdown = sessions

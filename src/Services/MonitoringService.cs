@@ -522,7 +522,7 @@ foreach ($kv in $sessions.GetEnumerator()) {{
                         foreach (var s in sessions)
                         {
                             // SessionName = "rdp-tcp#0" -> instance = "rdp-tcp 0"
-                            var inst = $"rdp-tcp " + s.SessionName[8..]; // strip "rdp-tcp#"
+                            var inst = "rdp-tcp " + s.SessionName[8..]; // strip "rdp-tcp#"
                             instanceMap[inst] = s;
                         }
 

@@ -102,8 +102,8 @@ public class PollingWorker : BackgroundService
                         string key = $"{s.ComputerName}|{s.Username}|{s.SessionId}";
                         if (bw.TryGetValue(key, out var speeds))
                         {
-                            s.BandwidthSentMBps = speeds.Item1;
-                            s.BandwidthRecvMBps = speeds.Item2;
+                            s.BandwidthSentMBps = speeds.Sent;
+                            s.BandwidthRecvMBps = speeds.Recv;
                         }
                     }
                 }
